@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using QAITProductDetailsHelper;
 using Xunit;
 
 namespace QAITProductDetailsHelper.Tests
