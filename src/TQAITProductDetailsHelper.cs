@@ -115,10 +115,11 @@ namespace QAITProductDetailsHelper
         private void initializeProgramCollection()
         {
             Assembly tlb = System.Reflection.Assembly.LoadWithPartialName("QAITBase");
-            FPrograms = tlb.CreateInstance("QAITBase.ProgramCollection");
+            object objPrograms = tlb.CreateInstance("QAITBase.ProgramCollection");
             Type typeDescribes = tlb.GetType("QAITBase.QAITxml");
             // Attached before ReadDescribeFromFile so assemblies that the description loading asks
-            // for by another version can still be found.
+            // for by another version can still be found; removed first so that it is attached once.
+            AppDomain.CurrentDomain.AssemblyResolve -= AssemblyResolver;
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AssemblyResolver);
             object Describes = typeDescribes.InvokeMember("ReadDescribeFromFile", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, typeDescribes, null);
             Type typeDescribe = Describes.GetType();
@@ -145,15 +146,16 @@ namespace QAITProductDetailsHelper
                     object[] searchArgsProgram = new object[] { strProgramName, versProgramVersion };
                     // Deduplicates on name plus version across all platforms, so the same product
                     // listed under two platforms is returned once.
-                    bool blnFound = (bool)typePrograms.InvokeMember("Contains", BindingFlags.InvokeMethod, null, FPrograms, searchArgsProgram);
+                    bool blnFound = (bool)typePrograms.InvokeMember("Contains", BindingFlags.InvokeMethod, null, objPrograms, searchArgsProgram);
                     if (!blnFound)
                     {
                         Type[] types = new Type[] { typeProgram };
                         object[] Args = new object[] { Program };
-                        FPrograms.GetType().GetMethod("Add", types).Invoke(FPrograms, Args);
+                        objPrograms.GetType().GetMethod("Add", types).Invoke(objPrograms, Args);
                     }
                 }
             }
+            FPrograms = objPrograms;
         } 
         #endregion
 
@@ -161,7 +163,7 @@ namespace QAITProductDetailsHelper
 
         /// <summary>
         /// Returns one product per call and removes it, so callers loop until false; the list is
-        /// read on the first call only and is not rebuilt once it is empty.
+        /// read on the first call that succeeds in reading it and is not rebuilt once it is empty.
         /// </summary>
         public bool Next(ref string AName, ref string AVersion, ref string ALocation)
         {
@@ -171,8 +173,8 @@ namespace QAITProductDetailsHelper
             bool blnResult;
             try
             {
-                // If initialisation throws part way, FPrograms may already be set, and later calls
-                // then walk whatever was added before the failure.
+                // FPrograms is set only once initialisation has completed, so a call after a failure
+                // reads the description again.
                 if (FPrograms == null)
                     initializeProgramCollection();
                 if (FPrograms != null && (Int32)typePrograms.GetProperty(cCount).GetValue(FPrograms, null) > 0)
